@@ -74,7 +74,7 @@ public partial class management_BannedEntity_History :  System.Web.UI.Page, Syst
             else
             {
                 ScriptManager.RegisterStartupScript(this, this.GetType(), "hide", "height();", true);
-                ScriptManager.RegisterStartupScript(this, this.GetType(), "allselected", "ALLSELECTED()();", true);
+                ScriptManager.RegisterStartupScript(this, this.GetType(), "allselected", "ALLSELECTED();", true);
                 DataView dv_RptData = new DataView(ds.Tables[0]);
                 grdContractRegister.DataSource = dv_RptData;
                 grdContractRegister.DataBind();
@@ -85,7 +85,7 @@ public partial class management_BannedEntity_History :  System.Web.UI.Page, Syst
         {
             grdContractRegister.DataSource = null;
             grdContractRegister.DataBind();
-            ScriptManager.RegisterStartupScript(this, this.GetType(), "hi", "NoRecord()", true);
+            ScriptManager.RegisterStartupScript(this, this.GetType(), "hi", "NoRecord();", true);
         }
     }
     public void FillGrid()
@@ -204,6 +204,8 @@ public partial class management_BannedEntity_History :  System.Web.UI.Page, Syst
     {
         grdContractRegister.PageIndex = e.NewPageIndex;
         FillGrid();
+        grdContractRegister.DataSource = ds.Tables[0];
+        grdContractRegister.DataBind();
     }
     string ICallbackEventHandler.GetCallbackResult()
     {
