@@ -138,7 +138,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
     {
         if (values == null)
         {
-            return string.Empty;
+            return "NULL";
         }
         string[] parts = values.Split(',');
         for (int i = 0; i < parts.Length; i++)
@@ -230,6 +230,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
                                     }
                                 }
                                 System.Web.HttpContext.Current.Session["KeyVal"] = Filterwhr;
+                                System.Web.HttpContext.Current.Session["KeyVal1"] = ds.Tables[0].DefaultView.ToTable(false, "customerid", "name");
                                 System.Web.HttpContext.Current.Session["KeyVal_InternalID"] = Instruments;
                                 ScriptManager.RegisterStartupScript(this, this.GetType(), "hi5", "Message(3);", true);
                             }                            
