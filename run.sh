@@ -20,7 +20,7 @@ dotnet build site.csproj -nologo -v q
 dotnet build stubs/SqlServer -nologo -v q -o .run/sqlserver
 
 service postgresql start
-[ "$mode" = test ] && su postgres -c "dropdb --if-exists program"
+[ "$mode" = test ] && su postgres -c "dropdb --if-exists --force program"
 if ! su postgres -c "psql -tAc \"select 1 from pg_database where datname = 'program'\"" | grep -q 1; then
     su postgres -c "psql -q -v ON_ERROR_STOP=1" <<'SQL'
 do $$ begin if not exists (select from pg_roles where rolname = 'program') then create role program login password 'program'; end if; end $$;
@@ -37,7 +37,7 @@ csv=$(sed -n 's/.*key="SaveCSVsql" value="\([^"]*\)".*/\1/p' src/web.config)
 mkdir -p "$csv/NSDL Signatures" src/Documents/Upload src/Documents/NSDL_Signatures
 
 trap 'stop; if [ "$mode" = test ]; then service postgresql stop; fi' EXIT
-dotnet .run/sqlserver/SqlServer.dll > .run/sqlserver.log 2>&1 &
+dotnet "$root/.run/sqlserver/SqlServer.dll" > .run/sqlserver.log 2>&1 &
 MONO_IOMAP=all TMPDIR="$root/.run/tmp" fastcgi-mono-server4 --applications=/:"$root/src" --socket=tcp:127.0.0.1:9000 > .run/mono.log 2>&1 &
 nginx -p "$root/" -c nginx/site.conf
 for i in $(seq 120); do curl -sf -o /dev/null http://127.0.0.1:8080/Login.aspx && break; sleep 1; done
