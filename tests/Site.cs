@@ -23,7 +23,7 @@ class Browser
         return browser;
     }
 
-    public Page Get(string url) => Read(url, http.GetAsync(Site + url).Result);
+    public Page Get(string url) => Read(http.GetAsync(Site + url).Result);
 
     public Page Post(Page page, Dictionary<string, string> values, (string Name, string FileName, byte[] Data)? file = null)
     {
@@ -31,10 +31,10 @@ class Browser
         foreach (var (name, value) in page.Fields.Where(f => !values.ContainsKey(f.Key)).Concat(values))
             form.Add(new StringContent(value), name);
         if (file is var (field, fileName, data)) form.Add(new ByteArrayContent(data), field, fileName);
-        return Read(page.Url, http.PostAsync(Site + page.Url, form).Result);
+        return Read(http.PostAsync(Site + page.Url, form).Result);
     }
 
-    Page Read(string url, HttpResponseMessage response)
+    Page Read(HttpResponseMessage response)
     {
         var body = response.Content.ReadAsByteArrayAsync().Result;
         var html = System.Text.Encoding.UTF8.GetString(body);
@@ -47,12 +47,6 @@ class Browser
             if (Attr("name") is not { } name || type is "submit" or "button" or "file"
                 || (type is "radio" or "checkbox" && !input.Value.Contains("checked"))) continue;
             fields[name] = Attr("value") ?? "";
-        }
-        foreach (Match select in Regex.Matches(html, "<select[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
-        {
-            var options = Regex.Matches(select.Groups[2].Value, "<option([^>]*)value=\"([^\"]*)\"");
-            var chosen = options.FirstOrDefault(o => o.Groups[1].Value.Contains("selected")) ?? options.FirstOrDefault();
-            if (chosen != null) fields[select.Groups[1].Value] = chosen.Groups[2].Value;
         }
         var path = response.RequestMessage!.RequestUri!.AbsolutePath.TrimStart('/');
         return new Page(path + response.RequestMessage.RequestUri.Query, html, fields, response, body);
