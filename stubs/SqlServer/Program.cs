@@ -76,14 +76,15 @@ sealed class TdsSession(TcpClient tcp, string connection)
         var data = reply.ToArray();
         reply.SetLength(0);
         byte packet = 1;
-        for (int offset = 0; offset < data.Length || offset == 0; offset += 4088)
+        int offset = 0;
+        do
         {
             int size = Math.Min(4088, data.Length - offset);
-            bool last = offset + size >= data.Length;
+            bool last = offset + size == data.Length;
             net.Write([0x04, (byte)(last ? 1 : 0), (byte)((size + 8) >> 8), (byte)(size + 8), 0, 0, packet++, 0]);
             net.Write(data, offset, size);
-            if (last) break;
-        }
+            offset += size;
+        } while (offset < data.Length);
     }
 
     // VERSION at offset 11 (6 bytes), ENCRYPTION at 17: 0x02, not supported, so nothing is encrypted.
