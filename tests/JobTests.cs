@@ -28,6 +28,9 @@ public class SignInTests
         var clerk = Browser.SignedIn("clerk", "clerk");
         Assert.Equal("management/frmImportNsdlClients.aspx", clerk.Get("management/frmImportNsdlClients.aspx").Url);
         Assert.Equal("Login.aspx", clerk.Get("management/BannedEntity_History.aspx").Url);
+
+        var page = Browser.SignedIn().Get("management/BannedEntity_History.aspx");
+        Assert.Contains("<script>SignOff();</script>", new Browser().Post(page, new()).Html);
     }
 }
 
@@ -190,7 +193,7 @@ public class ClientRiskTests
     {
         Db.Run(@"delete from Trans_ClientHolding;
             insert into tbl_master_contact values ('CL0001', 'Ravi Shah') on conflict do nothing;
-            insert into Master_Scrip values ('S1', 'GOLD', 1000, 10) on conflict do nothing;
+            insert into Master_Scrip values ('S1', 'GOLD <1 KG>', 1000, 10) on conflict (scrip_id) do update set scrip_name = excluded.scrip_name;
             insert into Trans_ClientHolding values ('CL0001', 1, 'COM0000001', '2026-2027', 'S1', 5, 1, 990, 0, 0)");
         var browser = Browser.SignedIn();
         string Popup(string haircut) =>
@@ -198,7 +201,7 @@ public class ClientRiskTests
         var withHaircut = Popup("true");
         Assert.Contains("<b>Client Risk: Ravi Shah [CL0001]</b>", withHaircut);
         Assert.Contains("<b>Net Value</b>", withHaircut);
-        Assert.Contains("title=\"Scrip\">GOLD<", withHaircut);
+        Assert.Contains("title=\"Scrip\">GOLD &lt;1 KG&gt;<", withHaircut);
         Assert.Contains("title=\"Net Value\">5490.00<", withHaircut);
         Assert.Contains("title=\"Net Value\">5990.00<", Popup("false"));
     }

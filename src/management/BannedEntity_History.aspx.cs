@@ -17,7 +17,7 @@ public partial class management_BannedEntity_History :  System.Web.UI.Page, Syst
     DBEngine oDbEngine = new DBEngine(System.Configuration.ConfigurationManager.AppSettings["DBConnectionDefault"]);
     ExcelFile objExcel = new ExcelFile();
     DBEngine oDBEngine = new DBEngine(string.Empty);
-    static System.Data.DataSet ds = new System.Data.DataSet();
+    System.Data.DataSet ds = new System.Data.DataSet();
     int pageindex = 0;
     int pagecount = 0;
     int pageSize = 0;
@@ -35,7 +35,7 @@ public partial class management_BannedEntity_History :  System.Web.UI.Page, Syst
     }
     protected void Page_Load(object sender, EventArgs e)
     {
-        lblSegment.Text = Session["Segmentname"].ToString();
+        lblSegment.Text = Convert.ToString(Session["Segmentname"]);
         Page.ClientScript.RegisterStartupScript(GetType(), "JScript", "<script language='javascript'>Page_Load();</script>");
         string cbReference = Page.ClientScript.GetCallbackEventReference(this,"arg", "ReceiveServerData", "context");
         string callbackScript = "function CallServer(arg, context){ " + cbReference + ";}";

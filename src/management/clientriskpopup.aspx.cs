@@ -57,7 +57,7 @@ public partial class management_clientriskpopup : System.Web.UI.Page, System.Web
 
                 strTable += "<tr style=\"background-color:lavender ;text-align:left\">";
 
-                strTable = strTable + "<td align=\"left\" style=\"font-size:smaller;\"  nowrap=nowrap; ><b>" + dt.Rows[0][0].ToString().Trim() + "</b></td>";
+                strTable = strTable + "<td align=\"left\" style=\"font-size:smaller;\"  nowrap=nowrap; ><b>" + HttpUtility.HtmlEncode(dt.Rows[0][0].ToString().Trim()) + "</b></td>";
 
                 strTable += "</tr>";
                 strTable += "<tr style=\"background-color: #DBEEF3;\">";
@@ -77,7 +77,7 @@ public partial class management_clientriskpopup : System.Web.UI.Page, System.Web
                     {
                         if (dr[i] != DBNull.Value)
                         {
-                            strTable = strTable + "<td align=\"left\" style=\"font-size:smaller;\"  nowrap=nowrap; title=\"" + dt.Columns[i].ColumnName + "\">" + dr[i] + "</td>";
+                            strTable = strTable + "<td align=\"left\" style=\"font-size:smaller;\"  nowrap=nowrap; title=\"" + dt.Columns[i].ColumnName + "\">" + HttpUtility.HtmlEncode(dr[i].ToString()) + "</td>";
                         }
                         else
                         {
