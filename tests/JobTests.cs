@@ -150,6 +150,10 @@ public class TradeProcessingTests
 
         Assert.Contains("Message(4);", browser.Post(Press(browser, browser.Get(Url), "btnGenarate"), new() { ["btndefault"] = "x" }).StartupScript);
         Assert.Equal("1.40", Brokerage("CL0002"));
+
+        var page = browser.Get(Url);
+        browser.Callback(page, "Clients~CL0002;Asha Rao");
+        Assert.Contains("Message(2);", browser.Post(Press(browser, page, "btnGenarate", "rdClientSelected"), new() { ["btntrade"] = "x" }).StartupScript);
     }
 
     [Fact]
@@ -160,6 +164,7 @@ public class TradeProcessingTests
         Assert.Equal("CL0002;Asha Rao\n", browser.Text("management/SearchForTradeProcessing.ashx?type=Client&q=asha"));
         var page = browser.Get(Url);
         Assert.Contains("Clients~'CL0002';Asha Rao", browser.Callback(page, "Clients~CL0002;Asha Rao"));
+        Browser.SignedIn().Get(Url);
         Assert.Contains("Message(4);", Press(browser, page, "btnGenarate", "rdClientSelected").StartupScript);
         Assert.Equal("not set", Brokerage("CL0001"));
         Assert.Equal("5.60", Brokerage("CL0002"));

@@ -13,8 +13,8 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
     DBEngine oDBEngine = new DBEngine(System.Configuration.ConfigurationSettings.AppSettings["DBConnectionDefault"]);
     string data;
     static string TerminalId;
-    static string Clients;
-    static string Instruments;
+    string Clients { get { return (string)Session["TradeProcessing_Clients"]; } set { Session["TradeProcessing_Clients"] = value; } }
+    string Instruments { get { return (string)Session["TradeProcessing_Instruments"]; } set { Session["TradeProcessing_Instruments"] = value; } }
     static string CTCLID;
     DataTable dt = new DataTable();
     string s;
@@ -107,6 +107,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
     {
         if (rdClientAll.Checked==true)
         {
+            Clients = null;
             DataTable dt = oDBEngine.GetDataTable("Trans_ComExchangeTrades", "distinct ComExchangeTrades_CustomerID", "ComExchangeTrades_CompanyID='" + Session["LastCompany"].ToString() + "' and " +
                                              "ComExchangeTrades_Segment='" + Convert.ToInt32(Session["usersegid"].ToString()) + "' and " +
                                              "ComExchangeTrades_ProductSeriesID in(" + ToQuotedList(Instruments) + ")" +
@@ -152,6 +153,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
     {
         if (rdInstrumentAll.Checked == true)
         {
+            Instruments = null;
             DataTable dt = oDBEngine.GetDataTable("Master_Commodity,Trans_ComExchangeTrades", "distinct Commodity_ProductSeriesID", "ComExchangeTrades_CompanyID='" + Session["LastCompany"].ToString() + "' and ComExchangeTrades_ProductSeriesID=Commodity_ProductSeriesID and " +
                                           "Commodity_ExchangeSegmentID='" + HttpContext.Current.Session["ExchangeSegmentID"] + "' " +
                                           " and ComExchangeTrades_SettlementType='" + Session["LastSettNo"].ToString().Substring(7, 1) + "' and ComExchangeTrades_SettlementNumber='" + Session["LastSettNo"].ToString().Substring(0, 7) + "' and " +
@@ -237,7 +239,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
                         }
                         catch (Exception ex)
                         {
-                            
+                            ScriptManager.RegisterStartupScript(this, this.GetType(), "H", "Message(2);", true);
                         }
                     }
                 }
@@ -285,6 +287,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
                 }
                 catch
                 {
+                    ScriptManager.RegisterStartupScript(this, this.GetType(), "H", "Message(2);", true);
                 }
             }
         }
@@ -300,7 +303,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
         {
             Clients = Clients.Replace(result[i].ToString() + ",", "");
         }
-        Clients = Clients.Substring(0, Clients.Length - 1);
+        Clients = Clients.TrimEnd(',');
         CheckContractNo();
         TradeProcesses();
     }
@@ -337,6 +340,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
             using (SqlCommand cmd = new SqlCommand("CheckContractNo_Trade_TEST", cons))
             {
                 cmd.CommandType = CommandType.StoredProcedure;
+                ViewState["clientname"] = null;
                 try
                 {
                     cmd.Parameters.AddWithValue("@trades_segment", Convert.ToInt32(Session["usersegid"].ToString()));
