@@ -252,7 +252,7 @@ public class NsdlImportTests
     {
         var folder = Path.Combine(Csv, "NSDL Signatures");
         File.Copy(Path.Combine(Db.Root, "tests/data/sign.tif"), Path.Combine(folder, "IN300001.tif"), true);
-        File.WriteAllText(Path.Combine(folder, "IN300001.txt"), $"{"01RAVI SHAH",-34}\n{"02MEERA SHAH",-34}\n");
+        File.WriteAllText(Path.Combine(folder, "IN300001.txt"), $"{"01RAVI SHAH",-34}\n02MEERA SHAH\n");
         var browser = Browser.SignedIn();
         Assert.Contains("File clients.txt Successfully Updated", Import(browser, "1", "IN300001~01~Ravi Shah\n", true).Html);
         foreach (var page in new[] { 1, 2 })

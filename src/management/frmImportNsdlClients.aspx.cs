@@ -76,9 +76,9 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
             FileName = Path.GetFileName(FileUpload1.PostedFile.FileName);
             UploadPath = Server.MapPath(ConfigurationManager.AppSettings["SaveCSV"].ToString() + Guid.NewGuid().ToString("N"));
             FileUpload1.PostedFile.SaveAs(UploadPath);
-            path = Path.Combine(ConfigurationManager.AppSettings["SaveCSVsql"], FileName);
+            path = Path.Combine(ConfigurationManager.AppSettings["SaveCSVsql"], Guid.NewGuid().ToString("N") + FileName);
             File.Copy(UploadPath, path, true);
-            uid = Session["userid"].ToString();
+            uid = Convert.ToString(Session["userid"]);
             cur_datetime = oDBEngine.GetDate().ToString("yyyy-MM-dd hh:mm:ss tt");
             ImportFile(path);
             if (File.Exists(path))
@@ -147,7 +147,7 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                         {
                             getDirectoryFiles(dtExistingSignsAll.Rows[i][0].ToString(), dtExistingSignsAll.Rows[i][1].ToString(), ConfigurationManager.AppSettings["SaveCSVsql"] + "NSDL Signatures", strBuilder);
                         }
-                        txtPath = Path.Combine(ConfigurationManager.AppSettings["SaveCSVsql"], "NsdlClientsSignature.csv");
+                        txtPath = Path.Combine(ConfigurationManager.AppSettings["SaveCSVsql"], "NsdlClientsSignature" + Guid.NewGuid().ToString("N") + ".csv");
                         StreamWriter sw = new StreamWriter(txtPath);
                         sw.Write(strBuilder);
                         sw.Close();
@@ -262,6 +262,10 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                     strBuilder.Append(name + "~" + docName + "~NSDL_Signatures/" + fileid + "~" + createModify + ";");
                 }
             }
+            foreach (System.Drawing.Image image in arrBitmaps)
+            {
+                image.Dispose();
+            }
         }
         NsdlClientSignList.Clear();
     }
@@ -332,7 +336,7 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
             FName = name;
             while (strReader.Peek() != -1)
             {
-                readline = strReader.ReadLine();
+                readline = strReader.ReadLine().PadRight(34);
                 if (readline.Substring(0, 10).Contains("0"))
                 {
                     refNo = readline.ToString().Trim();
