@@ -213,8 +213,7 @@ public partial class management_BannedEntity_History :  System.Web.UI.Page, Syst
     }
     void ICallbackEventHandler.RaiseCallbackEvent(String eventArgument)
     {
-        string eventValue = eventArgument.ToString();
-        string[] strSplitValues = eventValue.Split('~');
+        string[] strSplitValues = eventArgument.Split('~');
         string strReturnValues = "";
         string strRow = "";
         if (strSplitValues[0] == "ComboChange")

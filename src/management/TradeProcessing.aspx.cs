@@ -38,7 +38,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
         {
             dtFrom.EditFormatString = oconverter.GetDateFormat("Date");
             dtFrom.Text = oDBEngine.GetDate().ToString("dd-MM-yyyy");
-            dtFrom_hidden.Text = Convert.ToDateTime(oDBEngine.GetDate()).ToString();
+            dtFrom_hidden.Text = oDBEngine.GetDate().ToString();
             TerminalId = null;
             Clients = null;
             Instruments = null;
@@ -51,8 +51,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
     }
     void System.Web.UI.ICallbackEventHandler.RaiseCallbackEvent(String eventArgument)
     {
-        string eventValue = eventArgument.ToString();
-        string[] strSplitValues = eventValue.Split('~');
+        string[] strSplitValues = eventArgument.Split('~');
         string strReturnValues = "";
         string strRow = "";
         if (strSplitValues[0] == "ComboChange")
@@ -301,7 +300,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
         Clients = Clients + ",";
         for (int i = 0; i < result.Length; i++)
         {
-            Clients = Clients.Replace(result[i].ToString() + ",", "");
+            Clients = Clients.Replace(result[i] + ",", "");
         }
         Clients = Clients.TrimEnd(',');
         CheckContractNo();

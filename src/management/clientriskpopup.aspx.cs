@@ -31,13 +31,13 @@ public partial class management_clientriskpopup : System.Web.UI.Page, System.Web
             cmd.Connection = sqlcon;
             cmd.CommandText = "[Report_ClientRiskPopUp]";
             cmd.CommandType = CommandType.StoredProcedure;
-            cmd.Parameters.AddWithValue("@ClientId", Request.QueryString["Clientid"].ToString().Trim());
-            cmd.Parameters.AddWithValue("@Segment", Request.QueryString["Segment"].ToString().Trim());
+            cmd.Parameters.AddWithValue("@ClientId", Request.QueryString["Clientid"].Trim());
+            cmd.Parameters.AddWithValue("@Segment", Request.QueryString["Segment"].Trim());
             cmd.Parameters.AddWithValue("@Companyid", Session["LastCompany"].ToString());
             cmd.Parameters.AddWithValue("@FinYear", Session["LastFinYear"].ToString().Trim());
-            cmd.Parameters.AddWithValue("@RptType", Request.QueryString["RptType"].ToString().Trim());
-            cmd.Parameters.AddWithValue("@ApplyHaircut", Request.QueryString["haircutchk"].ToString().Trim());
-            cmd.Parameters.AddWithValue("@PendingPurSalevalueMethod", Request.QueryString["ValueMethod"].ToString().Trim());
+            cmd.Parameters.AddWithValue("@RptType", Request.QueryString["RptType"].Trim());
+            cmd.Parameters.AddWithValue("@ApplyHaircut", Request.QueryString["haircutchk"].Trim());
+            cmd.Parameters.AddWithValue("@PendingPurSalevalueMethod", Request.QueryString["ValueMethod"].Trim());
 
             SqlDataAdapter da = new SqlDataAdapter();
             da.SelectCommand = cmd;

@@ -123,7 +123,7 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
             string TESTQRY = "Exec sp_Import_NsdlClients1 ";
             for (int i = 0; i < InputName.Length; i++)
             {
-                TESTQRY = TESTQRY + " @" + Convert.ToString(InputName[i]) + "='" + Convert.ToString(InputValue[i]) + "',\n";
+                TESTQRY = TESTQRY + " @" + InputName[i] + "='" + InputValue[i] + "',\n";
             }
             TESTQRY = TESTQRY.Substring(0, TESTQRY.Length - 1);
 
@@ -151,7 +151,7 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                         StreamWriter sw = new StreamWriter(txtPath);
                         sw.Write(strBuilder);
                         sw.Close();
-                        InputValue[0] = txtPath.ToString().Trim();
+                        InputValue[0] = txtPath.Trim();
                         SQLProcedures.SelectProcedureArr("sp_Import_NsdlClients_Signature", InputName, InputType, InputValue);
                         lblImportStatus.Text = "File " + FileName + " Successfully Updated ";
                     }
@@ -177,7 +177,7 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
         NsdlClients_BenType = benType;
         if (files.Length > 0)
         {
-            lblImportStatus.Text = files[0].ToString();
+            lblImportStatus.Text = files[0];
             string txtFilePath = path + "\\" + name + ".txt";
             string saveLocation = MapPath("..\\Documents\\NSDL_Signatures\\");
             string[] directorysArray = saveLocation.Split(new[] { @"\" }, StringSplitOptions.RemoveEmptyEntries);
@@ -218,14 +218,14 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                     }
                     if (k > NsdlClientSignList.Count - 1)
                     {
-                        docName = NsdlClientSignList[NsdlClientSignList.Count - 1].DocName.ToString();
-                        createModify = NsdlClientSignList[NsdlClientSignList.Count - 1].CreateModify.ToString();
+                        docName = NsdlClientSignList[NsdlClientSignList.Count - 1].DocName;
+                        createModify = NsdlClientSignList[NsdlClientSignList.Count - 1].CreateModify;
                         strBuilder.Append(name + "~" + docName + "~NSDL_Signatures/" + fileid + "~" + createModify + ";");
                     }
                     else
                     {
-                        docName = NsdlClientSignList[k].DocName.ToString();
-                        createModify = NsdlClientSignList[k].CreateModify.ToString();
+                        docName = NsdlClientSignList[k].DocName;
+                        createModify = NsdlClientSignList[k].CreateModify;
                         strBuilder.Append(name + "~" + docName + "~NSDL_Signatures/" + fileid + "~" + createModify + ";");
                     }
                 }
@@ -249,16 +249,16 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                         k = j;
                     }
                 }
-                docName = NsdlClientSignList[k].DocName.ToString();
-                createModify = NsdlClientSignList[k].CreateModify.ToString();
+                docName = NsdlClientSignList[k].DocName;
+                createModify = NsdlClientSignList[k].CreateModify;
                 strBuilder.Append(name + "~" + docName + "~NSDL_Signatures/" + fileid + "~" + createModify + ";");
             }
             if (NsdlClientSignList.Count > arrBitmaps.Length)
             {
                 for (k = k + 1; k < NsdlClientSignList.Count; k++)
                 {
-                    docName = NsdlClientSignList[k].DocName.ToString();
-                    createModify = NsdlClientSignList[k].CreateModify.ToString();
+                    docName = NsdlClientSignList[k].DocName;
+                    createModify = NsdlClientSignList[k].CreateModify;
                     strBuilder.Append(name + "~" + docName + "~NSDL_Signatures/" + fileid + "~" + createModify + ";");
                 }
             }
@@ -282,7 +282,7 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
         {
             files = Directory.GetFiles(path, name + ".tiff");
         }
-        string tiffPath = files[0].ToString();
+        string tiffPath = files[0];
         string jpegPath = jpgPath + name;
         CreateModifyFlagVar = 0;
         if (dtExistingSigns.Rows.Count > 0)
@@ -339,13 +339,13 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                 readline = strReader.ReadLine().PadRight(34);
                 if (readline.Substring(0, 10).Contains("0"))
                 {
-                    refNo = readline.ToString().Trim();
+                    refNo = readline.Trim();
                 }
                 else
                 {
                     refNo = readline.Substring(0, 10).Trim();
                 }
-                if (readline.Substring(0, 10).Contains("0") || IsNumeric(readline.Substring(0, 2).ToString()))
+                if (readline.Substring(0, 10).Contains("0") || IsNumeric(readline.Substring(0, 2)))
                 {
                     holderIndicator = readline.Substring(0, 2).Trim();
                 }
@@ -353,7 +353,7 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                 {
                     holderIndicator = readline.Substring(10, 2).Trim();
                 }
-                if (readline.Substring(0, 10).Contains("0") || IsNumeric(readline.Substring(0, 2).ToString()))
+                if (readline.Substring(0, 10).Contains("0") || IsNumeric(readline.Substring(0, 2)))
                 {
                     authSignatory = readline.Substring(2, readline.Remove(32).Length).Trim();
                 }
@@ -361,7 +361,7 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                 {
                     authSignatory = readline.Substring(12).Trim();
                 }
-                if (readline.Substring(0, 10).Contains("0") || IsNumeric(readline.Substring(0, 2).ToString()))
+                if (readline.Substring(0, 10).Contains("0") || IsNumeric(readline.Substring(0, 2)))
                 {
                     docName = readline.Substring(2, readline.Remove(32).Length).Trim();
                 }
