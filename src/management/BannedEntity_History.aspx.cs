@@ -138,9 +138,7 @@ public partial class management_BannedEntity_History :  System.Web.UI.Page, Syst
         dt.Columns.Add("No Of Records Affected", System.Type.GetType("System.String"));
         dt.Columns.Add("Affected PAN No", System.Type.GetType("System.String"));
 
-        DataTable dt1 = new DataTable();
-
-        dt1 = ds.Tables[0].Copy();
+        DataTable dt1 = ds.Tables[0].Copy();
         foreach (DataRow dr1 in dt1.Rows)
         {
             DataRow dr = dt.NewRow();

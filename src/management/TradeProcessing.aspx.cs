@@ -295,8 +295,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
     protected void btntrade_Click(object sender, EventArgs e)
     {
         string valKeys = System.Web.HttpContext.Current.Session["KeyVal"].ToString();
-        string[] result;
-        result = valKeys.Split(',');
+        string[] result = valKeys.Split(',');
         Clients = Clients + ",";
         for (int i = 0; i < result.Length; i++)
         {
@@ -325,8 +324,7 @@ public partial class management_TradeProcessing : System.Web.UI.Page, System.Web
     }
     protected void btnclose_Click(object sender, EventArgs e)
     {
-        DataTable dt = new DataTable();
-        dt = (DataTable)Session["KeyVal1"];
+        DataTable dt = (DataTable)Session["KeyVal1"];
         oconverter.ExportToExcel(dt, "Brkg Not Set For Following Clients");
     }
 

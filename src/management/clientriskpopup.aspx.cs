@@ -48,12 +48,9 @@ public partial class management_clientriskpopup : System.Web.UI.Page, System.Web
             da.Dispose();
             if (ds1.Tables[0].Rows.Count > 0)
             {
-                DataView view = new DataView();
-                view = ds1.Tables[0].DefaultView;
+                DataView view = ds1.Tables[0].DefaultView;
                 DataTable dt = view.ToTable();
-                string strTable = "";
-
-                strTable = "<table width=\"100%\" border=" + Convert.ToChar(34) + 1 + Convert.ToChar(34) + " " + "cellpadding=" + 0 + " " + "cellspacing=" + 0 + " " + "class=" + Convert.ToChar(34) + "gridcellleft" + Convert.ToChar(34) + ">";
+                string strTable = "<table width=\"100%\" border=" + Convert.ToChar(34) + 1 + Convert.ToChar(34) + " " + "cellpadding=" + 0 + " " + "cellspacing=" + 0 + " " + "class=" + Convert.ToChar(34) + "gridcellleft" + Convert.ToChar(34) + ">";
 
                 strTable += "<tr style=\"background-color:lavender ;text-align:left\">";
 

@@ -394,8 +394,8 @@ public partial class management_frmImportNsdlClients : System.Web.UI.Page, Syste
                 {
                     docName = "3rd Hldr Auth.Sign - " + docName;
                 }
-                int result = -1;
-                result = int.TryParse(refNo, out result) ? result : 0;
+                int result;
+                int.TryParse(refNo, out result);
                 if (result == 0)
                 {
                     docName = docName + " - " + refNo;
